@@ -119,6 +119,9 @@ public sealed class InstallService
         // An invalid id touches nothing on disk.
         if (!PackagePolicy.IsValidId(id)) return;
         string toolRoot = Path.Combine(_paths.ToolsDir, id);
+        // Read before the files go: LoadInstalled drops a record whose files are gone, and the
+        // record would then never be removed from installed.json.
+        InstalledState state = LoadInstalled();
         try
         {
             if (Directory.Exists(toolRoot)) DeleteDirectory(toolRoot);
@@ -128,7 +131,6 @@ public sealed class InstallService
             throw new InstallException("The tool could not be removed. Close it if it is open, then try again.");
         }
 
-        InstalledState state = LoadInstalled();
         if (state.Tools.Remove(id)) Save(state);
     }
 

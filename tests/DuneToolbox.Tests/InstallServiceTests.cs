@@ -63,7 +63,7 @@ public sealed class InstallServiceTests : IDisposable
         service.Uninstall("timer");
 
         Assert.False(Directory.Exists(ToolsDir("timer")));
-        Assert.Empty(service.LoadInstalled().Tools);
+        Assert.DoesNotContain("timer", File.ReadAllText(_home.Paths.InstalledFile));
     }
 
     [Fact]
