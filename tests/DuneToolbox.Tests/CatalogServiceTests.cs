@@ -12,8 +12,10 @@ public sealed class CatalogServiceTests : IDisposable
 
     private CatalogService Service() => new(_site.Client(), _home.Paths);
 
-    public static string Document(string updated, params ToolEntry[] tools)
-        => JsonSerializer.Serialize(new Catalog { Schema = 1, Updated = updated, Tools = [.. tools] }, Json.Options);
+    public static string Document(string updated, params ToolEntry[] tools) => Document(updated, null, tools);
+
+    public static string Document(string updated, LauncherInfo? launcher, params ToolEntry[] tools)
+        => JsonSerializer.Serialize(new Catalog { Schema = 1, Updated = updated, Launcher = launcher, Tools = [.. tools] }, Json.Options);
 
     [Fact]
     public async Task LiveCatalogWinsAndIsCached()
