@@ -147,7 +147,7 @@ public partial class MainWindowViewModel : ObservableObject
             _ => "This is the list that came with Dune Toolbox.",
         };
         Refilter();
-        InstalledTools = _tools.Where(t => t.IsInstalled).ToList();
+        RefreshInstalled();
     }
 
     private void SelectCategory(CategoryChip chosen)
@@ -172,8 +172,10 @@ public partial class MainWindowViewModel : ObservableObject
     private void OnCardChanged(object? sender, PropertyChangedEventArgs e)
     {
         if (e.PropertyName == nameof(ToolCardViewModel.State) && sender is ToolCardViewModel { IsWorking: false })
-            InstalledTools = _tools.Where(t => t.IsInstalled).ToList();
+            RefreshInstalled();
     }
+
+    private void RefreshInstalled() => InstalledTools = _tools.Where(t => t.IsInstalled).ToList();
 
     private void SetTheme(bool chosen, string theme)
     {
