@@ -82,8 +82,12 @@ public sealed class InstallService
                 throw new InstallException("The download is missing its program file.");
 
             // This is reached only after the hash matches and the entry file exists in staging.
-            if (Directory.Exists(target)) DeleteDirectory(target);
-            Directory.Move(staging, target);
+            // The old copy is moved aside, not deleted: a locked file then fails the move as a
+            // whole instead of leaving it half deleted, and the clean-up below removes it.
+            string? aside = null;
+            if (Directory.Exists(target)) Directory.Move(target, aside = target + ".old-" + Guid.NewGuid().ToString("N"));
+            try { Directory.Move(staging, target); }
+            catch when (aside is not null) { Directory.Move(aside, target); throw; }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or HttpRequestException)
         {
